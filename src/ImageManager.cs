@@ -1520,7 +1520,7 @@ namespace DRAROTEC.Media.Imaging
 
                 if (!bFileReady)
                 {
-                    throw new ImageManagerException(sbExcMsg.AppendLine(Resources.USRMSGTXT_FILE_LOCKED.Replace(Resources.APPSTR_PLACEHOLDER_PARAM1, strPathImgfile)).ToString(), "GetImageBytesFromPath(string strPathImgfile, bool bCheckIfReady = false)", "strPathImgfile", strPathImgfile, null);
+                    throw new ImageManagerException(sbExcMsg.AppendLine(Resources.USRMSGTXT_FILE_LOCKED.Replace(Resources.APPSTR_PLACEHOLDER_PARAM1, strPathImgfile)).ToString(), strMethodName, "strPathImgfile", strPathImgfile, null);
                 }
             }
 
@@ -2121,6 +2121,24 @@ namespace DRAROTEC.Media.Imaging
             WIA.ImageFile wiaImage =new WIA.ImageFile();
             wiaImage.LoadFile(strPathImgfile);
             return GetDateTimeTaken(wiaImage);
+        }
+        /// <summary>
+        /// Date taken from the EXIF original date, else from the IFD date; null when neither is
+        /// there or parses.
+        /// </summary>
+        public static DateTime? GetDateTimeTaken(WIA.ImageFile wiaImage)
+        {
+            foreach (string strPropName in new string[] { WIADevice.WiaImageFilePropertyNames.wiaExifDtOrig, WIADevice.WiaImageFilePropertyNames.wiaIFDDateTime })
+            {
+                DateTime dtTaken;
+                if (wiaImage.Properties.Exists(strPropName) &&
+                    DateTime.TryParseExact(wiaImage.Properties[strPropName].get_Value() as string, m_DateTimeFormatStrings, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dtTaken))
+                {
+                    return dtTaken;
+                }
+            }
+
+            return null;
         }
         public const int DEFAULT_THUMBNAIL_RESOLUTION = 128;
         public const double DEFAULT_RENDER_DPI = 96;

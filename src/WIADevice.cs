@@ -612,33 +612,38 @@ namespace DRAROTEC.Media.Imaging
 			}
 			catch (System.Runtime.InteropServices.COMException comexc)
 			{
-				// ResetWIADevice clears SelectedDevice, so IsWIADeviceReady turns false and the
-				// screen waits for a reconnect.
-				this.Error = true;
+				this.SetCOMError(comexc);
+			}
+		}
+		// Sets Error and Message for a COM error of the device, whose connection is dropped.
+		private void SetCOMError(System.Runtime.InteropServices.COMException comexc)
+		{
+			// ResetWIADevice clears SelectedDevice, so IsWIADeviceReady turns false and the
+			// screen waits for a reconnect.
+			this.Error = true;
 
-				// Reset and wait for a reconnect -- we are disconnected
-				this.ResetWIADevice();
+			// Reset and wait for a reconnect -- we are disconnected
+			this.ResetWIADevice();
 
-				// The disconnection text is appended to the current message, while the other cases
-				// replace it.
-				if (IsDeviceDisconnectedCOMError(comexc))
-					Message += Media.Imaging.Properties.Resources.USRMSGTXT_WIADEVICE_DISCONNECTED;
-				else if (IsUnknownCOMError(comexc))
-				{
-					Message = Media.Imaging.Properties.Resources.USRMSGTXT_READ_WIADEVICE_FAILED;
-					Message += Media.Imaging.Properties.Resources.USRMSGTXT_WIADEVICE_COM_E_FAIL_DETT;
-				}
-				else if (IsWIADriverCOMError(comexc))
-				{
-					Message = Media.Imaging.Properties.Resources.USRMSGTXT_READ_WIADEVICE_FAILED;
-					Message += Media.Imaging.Properties.Resources.USRMSGTXT_WIADEVICE_DRIVER_ERROR;
-				}
-				else
-				{
-					Message = Media.Imaging.Properties.Resources.USRMSGTXT_READ_WIADEVICE_FAILED;
-					// Unknown - Display it
-					Message += comexc.Message;
-				}
+			// The disconnection text is appended to the current message, while the other cases
+			// replace it.
+			if (IsDeviceDisconnectedCOMError(comexc))
+				Message += Media.Imaging.Properties.Resources.USRMSGTXT_WIADEVICE_DISCONNECTED;
+			else if (IsUnknownCOMError(comexc))
+			{
+				Message = Media.Imaging.Properties.Resources.USRMSGTXT_READ_WIADEVICE_FAILED;
+				Message += Media.Imaging.Properties.Resources.USRMSGTXT_WIADEVICE_COM_E_FAIL_DETT;
+			}
+			else if (IsWIADriverCOMError(comexc))
+			{
+				Message = Media.Imaging.Properties.Resources.USRMSGTXT_READ_WIADEVICE_FAILED;
+				Message += Media.Imaging.Properties.Resources.USRMSGTXT_WIADEVICE_DRIVER_ERROR;
+			}
+			else
+			{
+				Message = Media.Imaging.Properties.Resources.USRMSGTXT_READ_WIADEVICE_FAILED;
+				// Unknown - Display it
+				Message += comexc.Message;
 			}
 		}
 		private void ReadItemToTransfer(WIA.Item wiaItem, out bool bIsImageAndCanTransfer)
@@ -712,6 +717,46 @@ namespace DRAROTEC.Media.Imaging
 
 		}
 
+		// Transfers one image found by the scan and adds it to ImmaginiTrasferite
+		public void TransferImageItem(WIA.Item wiaItem)
+		{
+			try
+			{
+				// The camera's own format keeps the file as it is stored, EXIF included.
+				WIA.ImageFile wiaImage = (WIA.ImageFile)wiaItem.Transfer(WiaFormatID.wiaFormatUndefined);
+				bool bRes;
+				ImageData imgData = ImageManager.CreateImageData((byte[])wiaImage.FileData.get_BinaryData(), out bRes, ADJUST_TO_FOTO_RESOLUTION_1080);
+
+				// DeleteItems matches this ID, so chosen transferred images can be deleted from the camera.
+				imgData.FullItemName = wiaItem.ItemID;
+				imgData.DateTimeTaken = ImageManager.GetDateTimeTaken(wiaImage);
+
+				foreach (WIA.Property prop in wiaItem.Properties)
+				{
+					switch (prop.PropertyID)
+					{
+						case (int)WiaItemProperties.WIA_IPA_ITEM_NAME:
+							imgData.ItemDescr = prop.get_Value().ToString();
+							break;
+						case (int)WiaItemProperties.WIA_IPA_ACCESS_RIGHTS:
+							imgData.IsItemDeletable = this.CanDeleteItem((int)prop.get_Value());
+							break;
+					}
+				}
+
+				this.ImmaginiTrasferite.Add(imgData);
+			}
+			catch (System.Runtime.InteropServices.COMException comexc)
+			{
+				this.SetCOMError(comexc);
+			}
+			catch (ImageManagerException imgexc)
+			{
+				this.Error = true;
+				this.Message = imgexc.UserMessage;
+			}
+		}
+
 		public void DeleteItems(string[] ItemsIDToDel)
 		{
 			// SelectedDevice must be non-null here. Items are matched by their WIA ItemID.
@@ -754,29 +799,7 @@ namespace DRAROTEC.Media.Imaging
 			{
 				// Same handling as the search: the device is dropped and the message picks the
 				// user text from the error code.
-				this.Error = true;
-
-				// Reset and wait for a reconnect -- we are disconnected
-				this.ResetWIADevice();
-
-				if (IsDeviceDisconnectedCOMError(comexc))
-					Message += Media.Imaging.Properties.Resources.USRMSGTXT_WIADEVICE_DISCONNECTED;
-				else if (IsUnknownCOMError(comexc))
-				{
-					Message = Media.Imaging.Properties.Resources.USRMSGTXT_READ_WIADEVICE_FAILED;
-					Message += Media.Imaging.Properties.Resources.USRMSGTXT_WIADEVICE_COM_E_FAIL_DETT;
-				}
-				else if (IsWIADriverCOMError(comexc))
-				{
-					Message = Media.Imaging.Properties.Resources.USRMSGTXT_READ_WIADEVICE_FAILED;
-					Message += Media.Imaging.Properties.Resources.USRMSGTXT_WIADEVICE_DRIVER_ERROR;
-				}
-				else
-				{
-					Message = Media.Imaging.Properties.Resources.USRMSGTXT_READ_WIADEVICE_FAILED;
-					// Unknown - Display it
-					Message += comexc.Message;
-				}
+				this.SetCOMError(comexc);
 			}
 		}
 		public void ReadItemToDelete(WIA.Item wiaItem, out bool bIsInItemsToDelIsImageAndCanDelete, string[] ItemsIDToDel)

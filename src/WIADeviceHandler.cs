@@ -262,6 +262,24 @@ namespace DRAROTEC.Media.Imaging
 		private BackgroundWorker m_LoadBgndWrkr;
 		private LoadCompletedCallback LoadCompletedCallerCallBack;
 
+		private void Init( )
+			{
+			m_Device = new WIADevice( );
+
+			// Any device's connect and disconnect events, the two that devManager_OnEvent tests.
+			m_wiaDevManager = new DeviceManager( );
+			m_wiaDevManager.RegisterEvent("{A28BBADE-64B6-11D2-A231-00C04FA31809}", "*");
+			m_wiaDevManager.RegisterEvent("{143E4E83-6497-11D2-A231-00C04FA31809}", "*");
+			m_wiaDevManager.OnEvent += devManager_OnEvent;
+
+			m_LoadBgndWrkr = new BackgroundWorker( );
+			m_LoadBgndWrkr.WorkerReportsProgress = true;
+			m_LoadBgndWrkr.WorkerSupportsCancellation = true;
+			m_LoadBgndWrkr.DoWork += LoadAsync;
+			m_LoadBgndWrkr.ProgressChanged += LoadProgressChanged;
+			m_LoadBgndWrkr.RunWorkerCompleted += LoadCompleted;
+			}
+
 		private void LoadAsync( object sender, DoWorkEventArgs e )
 			{
 			this.CameraDevice.Message = Properties.Resources.USRMSGTXT_WIADEVICE_OP_SCANSIONE;
