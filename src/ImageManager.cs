@@ -56,7 +56,7 @@ namespace DRAROTEC.Media.Imaging
         {
             string strMethodName = "CreateBitmapSource";
             System.Text.StringBuilder sbExcMsg = new System.Text.StringBuilder(Resources.USRMSGTXT_LOAD_IMAGE_FAILED);
-            sbExcMsg.Replace(Resources.APPSTR_PLACEHOLDER_PARAM1, uriSource.OriginalString);
+            sbExcMsg.Replace(Resources.APPSTR_PLACEHOLDER_PARAM1, uriSource?.OriginalString);
 
             // Every caught exception is wrapped with the method name and the original string of
             // the URI. The trailing return null is reached only if this delegate returns, and it
@@ -84,7 +84,7 @@ namespace DRAROTEC.Media.Imaging
 
                 if (uriSource.IsFile)
                 {
-                    if (!File.Exists(uriSource.OriginalString))
+                    if (!File.Exists(uriSource.LocalPath))
                     {
                         throw new ImageManagerException(sbExcMsg.ToString() + Resources.USRMSGTXT_FILE_NOT_FOUND_EXCEPTION, strMethodName, "uriSource", uriSource.OriginalString, null);
                     }
@@ -94,7 +94,7 @@ namespace DRAROTEC.Media.Imaging
 
                     if (bLoadFromOriginalSource)
                     {
-                        fsSource = GetStreamFromPath(uriSource.OriginalString, false);
+                        fsSource = GetStreamFromPath(uriSource.LocalPath, false);
                         frmBitmap = BitmapFrame.Create(fsSource, BitmapCreateOptions.None, BitmapCacheOption.None);
                     }
                     else
@@ -418,7 +418,10 @@ namespace DRAROTEC.Media.Imaging
                 // uses CacheOption.None and may read from it again.
                 FileStream fsSource = GetStreamFromPath(strFullPathfileName, bCheckFileReady);
 
-                BitmapFrame bmpFrame = BitmapFrame.Create(fsSource, BitmapCreateOptions.None, BitmapCacheOption.None);
+                BitmapFrame bmpFrame = null;
+                // A file that does not decode is closed before the error is reported.
+                try { bmpFrame = BitmapFrame.Create(fsSource, BitmapCreateOptions.None, BitmapCacheOption.None); }
+                catch { fsSource.Dispose(); throw; }
 
                 if (bmpFrame == null)
                 {
@@ -763,9 +766,9 @@ namespace DRAROTEC.Media.Imaging
                 metaEXIFOrientation.IsRotate180FlipX  ||
                 metaEXIFOrientation.IsRotate270FlipX)
             {
-                // The orientations that include a horizontal flip set X to -1, which replaces any
-                // X scale factor computed above.
-                dScaleX = -1;
+                // The orientations that include a horizontal flip negate the X scale factor
+                // computed above.
+                dScaleX = -dScaleX;
             }
 
             Action<Exception> OnException = (exc) => {
@@ -780,8 +783,8 @@ namespace DRAROTEC.Media.Imaging
                 transBmp.BeginInit();
                 transBmp.Source = imgSource;
                 TransformGroup transGroup = new TransformGroup();
-                // A ScaleTransform is added only when both factors differ from 1.
-                if (dScaleX != 1 && dScaleY != 1)
+                // A ScaleTransform is added only when either factor differs from 1.
+                if (dScaleX != 1 || dScaleY != 1)
                 {
                     transGroup.Children.Add(new ScaleTransform(dScaleX, dScaleY));
                 }
@@ -950,6 +953,13 @@ namespace DRAROTEC.Media.Imaging
                 }
 
                 BitmapSource bmpSource = TransformScaleRotate(bmpFrame, EXIFOrientation, iMaxDimension, bChangeDimensions);
+
+                // The pixels are now upright, so the orientation tag is reset for viewers not to
+                // turn them again.
+                if (metaData != null && !metaData.IsFrozen && metaData.Format == "jpg" && !EXIFOrientation.IsRotateNoneFlipNone)
+                {
+                    metaData.SetQuery("/app1/ifd/{ushort=274}", (ushort)PhotoOrientation.RotateNoneFlipNone);
+                }
 
                 ReadOnlyCollection<System.Windows.Media.ColorContext> cColor = bmpFrame.ColorContexts;
                 // Passing the colour contexts and metadata keeps the ICC profile and the resize
@@ -1620,7 +1630,7 @@ namespace DRAROTEC.Media.Imaging
             byte[] pixelData = new byte[iStride * iHeight];
             bitmapSrc.CopyPixels(pixelData, iStride, 0);
 
-            return BitmapSource.Create(iWidth, iHeight, dNewDPI, dNewDPI, bitmapSrc.Format, null, pixelData, iStride);
+            return BitmapSource.Create(iWidth, iHeight, dNewDPI, dNewDPI, bitmapSrc.Format, bitmapSrc.Palette, pixelData, iStride);
         }
         public static BitmapSource ConvertImageToPixelFormat(BitmapImage source, PixelFormat newformat)
         {
@@ -1694,14 +1704,14 @@ namespace DRAROTEC.Media.Imaging
                 if (uriSource.Scheme == "pack")
                 {
                     // Stream.ToByteArray rewinds the stream before and after reading and leaves it
-                    // open.
-                    retBuffer = Application.GetResourceStream(uriSource).Stream.ToByteArray();
+                    // open, so the resource stream is closed here.
+                    using (Stream resStream = Application.GetResourceStream(uriSource).Stream) retBuffer = resStream.ToByteArray();
                 }
                 else if (uriSource.IsFile)
                 {
                     // File reads go through the ready-check loop, so a locked file can delay this
                     // call by several seconds.
-                    retBuffer = GetImageBytesFromPath(uriSource.OriginalString, true);
+                    retBuffer = GetImageBytesFromPath(uriSource.LocalPath, true);
                 }
                 else if(uriSource.Scheme == "http")
                 {
@@ -1988,6 +1998,7 @@ namespace DRAROTEC.Media.Imaging
                 // extension is kept even if it does not match the data.
                 if (!System.IO.Path.HasExtension(sFullpathFileName))
                 {
+                    ImageStream.Seek(0, System.IO.SeekOrigin.Begin);
                     string strImgformat = GetImageFileExtension(ImageStream);
                     sFullpathFileName = Path.ChangeExtension(sFullpathFileName, strImgformat);
                 }

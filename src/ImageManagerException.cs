@@ -145,9 +145,8 @@ namespace DRAROTEC.Media.Imaging
                 // exceptions, so deeper levels appear more than once in the log.
                 for (Exception Ex = InnerException; Ex != null; Ex = Ex.InnerException)
                 {
-                    // The label ends its own line and the exception text is appended with no line
-                    // break after it, so the next label follows straight on.
-                    SB.AppendLine("EccezioneInterna=").Append(Ex.ToString());
+                    // The label and the exception text each end their own line.
+                    SB.AppendLine("EccezioneInterna=").AppendLine(Ex.ToString());
                 }
                 return SB.ToString();
             }

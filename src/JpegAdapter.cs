@@ -71,6 +71,7 @@ namespace DRAROTEC.Media.Imaging
             SetupNewImageSize(ImageSize);
             SetupQualityLevel(iQualityLevel);
             SetupFromStream(ImageStream);
+            SetupBitmapImage(ImageStream.ToByteArray());
         }
 
         #endregion
@@ -172,9 +173,9 @@ namespace DRAROTEC.Media.Imaging
                 m_ImageBitmapSource = new BitmapImage();
                 m_ImageBitmapSource.BeginInit();
                 m_ImageBitmapSource.CacheOption = BitmapCacheOption.OnLoad;
-                // DelayCreation postpones decoding, but OnLoad together with EndInit still loads
-                // the bytes before the stream is disposed.
-                m_ImageBitmapSource.CreateOptions = BitmapCreateOptions.DelayCreation;
+                // No DelayCreation, so OnLoad decodes the bytes in EndInit, before the stream is
+                // disposed.
+                m_ImageBitmapSource.CreateOptions = BitmapCreateOptions.None;
                 // A dimension of zero or less leaves that axis free. Setting only one axis scales
                 // the other to keep the aspect ratio, e.g. 4000x3000 with Width 800 gives 800x600.
                 if (m_NewImageSize.Width > 0)

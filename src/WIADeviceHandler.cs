@@ -165,7 +165,11 @@ namespace DRAROTEC.Media.Imaging
 							{
 							var devType = WiaDeviceType.CameraDeviceType;
 
-							Device dev1 = devDialog.ShowSelectDevice(devType, true, true);
+							Device dev1 = null;
+							// A cancelled or failed selection releases the dialog before the error is
+							// handled below.
+							try { dev1 = devDialog.ShowSelectDevice(devType, true, true); }
+							catch { Marshal.ReleaseComObject(devDialog); throw; }
 							if (dev1.DeviceID.Length > 0)
 								{
 								// Picking the same device that is already selected does not count
@@ -385,7 +389,7 @@ namespace DRAROTEC.Media.Imaging
 
 		private void LoadCompleted( object sender, RunWorkerCompletedEventArgs e )
 			{
-			Mouse.OverrideCursor = Cursors.Arrow;
+			Mouse.OverrideCursor = null;
 
 			this.CameraDevice.IsTransferring = false;
 			// The pending list is reset on every completion, so items left over after a cancel or
