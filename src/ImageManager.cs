@@ -251,7 +251,7 @@ namespace DRAROTEC.Media.Imaging
         /// </summary>
         /// <param name="ImageBytes">bytes Array</param>
         /// <returns></returns>
-        public static ImageData CreateImageData(byte[] ImageBytes, out bool bRes, int iDefaultResolution = 1080, int iThumbnailResolution = DEFAULT_THUMBNAIL_RESOLUTION)
+        public static ImageData CreateImageData(byte[] ImageBytes, out bool bRes, int iDefaultResolution = WIADevice.ADJUST_TO_FOTO_RESOLUTION_1080, int iThumbnailResolution = DEFAULT_THUMBNAIL_RESOLUTION)
         {
             Action<Exception> OnException = (exc) => {
                 System.Text.StringBuilder sbExcMsg = new System.Text.StringBuilder(Resources.USRMSGTXT_LOAD_IMAGE_FAILED);
@@ -400,7 +400,7 @@ namespace DRAROTEC.Media.Imaging
         /// the first frame's metadata and size decide the EXIF orientation and the downscale limit
         /// for every page.
         /// </summary>
-        public static ImageData[] CreateImageData(string strFullPathfileName, out bool bRes, int iDefaultResolution = 1080, int iThumbnailResolution = DEFAULT_THUMBNAIL_RESOLUTION, bool bCheckFileReady = false)
+        public static ImageData[] CreateImageData(string strFullPathfileName, out bool bRes, int iDefaultResolution = WIADevice.ADJUST_TO_FOTO_RESOLUTION_1080, int iThumbnailResolution = DEFAULT_THUMBNAIL_RESOLUTION, bool bCheckFileReady = false)
         {
             bRes = false;
 
@@ -885,7 +885,7 @@ namespace DRAROTEC.Media.Imaging
         /// <param name="iMaxDimension"></param>
         /// <param name="iQualityLevel"></param>
         /// <returns></returns>
-        public static byte[] GetImageBytes(string ImageUrl, Orientation EXIFOrientation, int iMaxDimension = 0, int iQualityLevel = 100, bool bChangeDimensions = false)
+        public static byte[] GetImageBytes(string ImageUrl, Orientation EXIFOrientation, int iMaxDimension = 0, int iQualityLevel = JpegAdapter.BEST_JPEG_FOTO_QUALITY_LEVEL, bool bChangeDimensions = false)
         {
             byte[] bytes = new byte[0];
 
@@ -993,14 +993,14 @@ namespace DRAROTEC.Media.Imaging
                                                   int iSrcWidth,
                                                   int iSrcHeight,
                                                   int iMaxDimension,
-                                                  int iQualityLevel = 100,
+                                                  int iQualityLevel = JpegAdapter.BEST_JPEG_FOTO_QUALITY_LEVEL,
                                                   bool bChangeDimensions = true)
         {
             // Small enough images are returned untouched when the quality is 0 or 100. Any other
             // quality forces a re-encode even without a resize.
             if(iSrcWidth <= iMaxDimension && iSrcHeight <= iMaxDimension)
             {
-                if (iQualityLevel == 0 || iQualityLevel == 100)
+                if (iQualityLevel == 0 || iQualityLevel == JpegAdapter.BEST_JPEG_FOTO_QUALITY_LEVEL)
                 {
                     return ImageBytesSource;
                 }
@@ -1782,7 +1782,7 @@ namespace DRAROTEC.Media.Imaging
         /// </summary>
         /// <param name="bmpSource"></param>
         /// <returns></returns>
-        public static byte[] ToJpegByteArray(this BitmapSource bmpSource, int iQFactor = 100)
+        public static byte[] ToJpegByteArray(this BitmapSource bmpSource, int iQFactor = JpegAdapter.BEST_JPEG_FOTO_QUALITY_LEVEL)
         {
             string strMethodName = "ToJpegByteArray(this BitmapSource bmpSource)";
             System.Text.StringBuilder sbExcMsg = new System.Text.StringBuilder(Resources.USRMSGTXT_LOAD_IMAGE_FAILED);
@@ -1831,7 +1831,7 @@ namespace DRAROTEC.Media.Imaging
         /// </summary>
         /// <param name="bmpSource"></param>
         /// <returns></returns>
-        public static Stream ToJpegStream(this BitmapSource bmpSource, int iQFactor = 100)
+        public static Stream ToJpegStream(this BitmapSource bmpSource, int iQFactor = JpegAdapter.BEST_JPEG_FOTO_QUALITY_LEVEL)
         {
             string sMethodName = "ToJpegStream(this BitmapSource bmpSource, int iQFactor = JpegAdapter.BEST_JPEG_FOTO_QUALITY_LEVEL)";
             System.Text.StringBuilder sbExcMsg = new System.Text.StringBuilder(Resources.USRMSGTXT_SAVE_IMAGE_FAILED);
